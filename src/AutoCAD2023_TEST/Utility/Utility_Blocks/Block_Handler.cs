@@ -934,9 +934,9 @@ namespace Block_Functions
                     {
                         if (idp.IsCloned == true)
                         {
-                            insertedId = idp.Value;
-                            var inserted = trans.GetObject(insertedId, OpenMode.ForWrite) as BlockReference;
+                            var inserted = trans.GetObject(idp.Value, OpenMode.ForWrite) as BlockReference;
                             if (inserted == null) continue;
+                            insertedId = idp.Value;
                             inserted.TransformBy(matrix);
                         }
                     }
