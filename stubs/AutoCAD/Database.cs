@@ -283,14 +283,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
                             Tag = values[2],
                             TextString = values.ContainsKey(1) ? values[1] : "",
                             Height = Number(values, 40),
-                            Position = new Point3d(Number(values, 10), Number(values, 20), Number(values, 30)),
+                            Position = Point(values),
                         };
                         break;
                     case "LWPOLYLINE":
                         entity = new Polyline();
                         break;
                     case "INSERT":
-                        entity = new BlockReference(new Point3d(Number(values, 10), Number(values, 20), Number(values, 30)), BlockTable[values[2]]);
+                        entity = new BlockReference(Point(values), BlockTable[values[2]]);
                         break;
                 }
                 if (entity != null && owner != null)
@@ -305,5 +305,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             return values.ContainsKey(code) ? double.Parse(values[code], CultureInfo.InvariantCulture) : 0;
         }
+
+        private static Point3d Point(Dictionary<int, string> values) => new Point3d(Number(values, 10), Number(values, 20), Number(values, 30));
     }
 }

@@ -30,9 +30,6 @@ namespace Autodesk.AutoCAD.Runtime
             { typeof(AttributeDefinition), "ATTDEF" },
             { typeof(AttributeReference), "ATTRIB" },
             { typeof(BlockTableRecord), "BLOCK_RECORD" },
-            { typeof(LayerTableRecord), "LAYER" },
-            { typeof(BlockTable), "TABLE" },
-            { typeof(LayerTable), "TABLE" },
         };
 
         private readonly Type type;
