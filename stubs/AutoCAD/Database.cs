@@ -175,11 +175,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return block.ObjectId;
         }
 
-        /// <summary>Copies the blocks into the owner's database; a block of that name that is there already is kept (DuplicateRecordCloning.Ignore).</summary>
+        /// <summary>Copies blocks of this database into the owner's database; a block of that name that is there already is kept (DuplicateRecordCloning.Ignore).</summary>
         public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
         {
             foreach (var blockId in identifiers)
-                id.Database.CopyBlock((BlockTableRecord)blockId.Target);
+                id.Database.CopyBlock(blockId.Database == this ? (BlockTableRecord)blockId.Target : throw new Runtime.Exception("eWrongDatabase"));
         }
 
         public void DeepCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, bool deferTranslation)

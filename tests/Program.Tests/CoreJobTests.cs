@@ -117,7 +117,7 @@ namespace Program.Tests
             Attribute_Handler.SetAttribute(first, "tag1", "P-1");
             Assert.Equal("P-1", Block_Handler.GetAttribute(first, "TAG1"));
             Assert.Equal(new[] { "updating attribute 'TAG2' from '' to 'X'" }, Attribute_Handler.SetAttribute(first, new Regex("2$"), "X"));
-            Assert.Equal(new[] { "updating attribute 'TAG1' from 'P-1' to 'P-1-A'" }, Attribute_Handler.SetAttribute(first, new Regex("^TAG"), old => old + "-A"));
+            Assert.Equal(new[] { "updating attribute 'TAG1' from 'P-1' to 'P-1-A'", "updating attribute 'TAG2' from 'X' to 'X-A'" }, Attribute_Handler.SetAttribute(first, new Regex("^TAG"), old => old + "-A"));
 
             Assert.True(Attribute_Handler.TrySetAttribute(second, "TAG2", "Y"));
             Assert.False(Attribute_Handler.TrySetAttribute(second, "NONE", "Y"));
@@ -127,7 +127,7 @@ namespace Program.Tests
 
             Block_Handler.CopyAttributeValue(first, second);
             Assert.Equal("P-1-A", Block_Handler.GetAttribute(second, "TAG1"));
-            Assert.Equal("X", Block_Handler.GetAttribute(second, "TAG2"));
+            Assert.Equal("X-A", Block_Handler.GetAttribute(second, "TAG2"));
         }
 
         [Fact]
@@ -135,6 +135,8 @@ namespace Program.Tests
         {
             var pump = CreatePump();
             var reference = InsertAt(pump, 0, 0);
+            Block_Handler.SyncAttributeReferences(reference);
+            Assert.Equal(2, Open<AttributeReference>(Open<BlockReference>(reference).AttributeCollection).Count);
 
             Block_Handler.AddAttributeFromBlockRef(reference, "TAG3", "ATTS");
             Assert.Equal("", Block_Handler.GetAttribute(reference, "TAG3"));

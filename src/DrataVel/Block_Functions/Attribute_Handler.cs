@@ -125,7 +125,6 @@ namespace Block_Functions
                                                    attRef.Tag,
                                                    prev_val,
                                                    new_val));
-                            break;
                         }
                     }
                 }                

@@ -184,13 +184,13 @@ namespace Block_Functions
         /// <returns></returns>
         public static List<ObjectId> FindBlockByHandle(string handlesData)
         {
+            List<ObjectId> resultIds = new List<ObjectId>();
+            if (string.IsNullOrWhiteSpace(handlesData)) return resultIds;
             Database db = HostApplicationServices.WorkingDatabase;
             Transaction trans = db.TransactionManager.StartTransaction();
             Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
             ObjectId BlockTableId = db.BlockTableId;
-            List<ObjectId> resultIds = new List<ObjectId>();
             Dictionary<long, int> handleExsistencKeyPair = new Dictionary<long, int>();
-            if (string.IsNullOrWhiteSpace(handlesData)) return resultIds;
 
 
             handlesData = Regex.Replace(handlesData, @"[^a-zA-Z0-9,]", "");
@@ -502,7 +502,7 @@ namespace Block_Functions
             Database db = blkRefId.Database;
             using (var trans = db.TransactionManager.StartTransaction())
             {
-                var br = trans.GetObject(blkRefId, OpenMode.ForRead) as BlockReference;
+                var br = trans.GetObject(blkRefId, OpenMode.ForWrite) as BlockReference;
                 if (br.IsDynamicBlock)
                 {
                     var dynPropSet = br.DynamicBlockReferencePropertyCollection;
@@ -891,7 +891,7 @@ namespace Block_Functions
 
                     if(idCollection.Count>0) {
                         IdMapping im = new IdMapping();
-                        db.WblockCloneObjects(idCollection, db.BlockTableId, im, DuplicateRecordCloning.Ignore, false);
+                        tempDb.WblockCloneObjects(idCollection, db.BlockTableId, im, DuplicateRecordCloning.Ignore, false);
                     }
 
                 }
@@ -1174,7 +1174,7 @@ namespace Block_Functions
 
             using (var trans = db.TransactionManager.StartTransaction())
             {
-                var brf = trans.GetObject(brfId,OpenMode.ForRead) as BlockReference;
+                var brf = trans.GetObject(brfId,OpenMode.ForWrite) as BlockReference;
 
                 if (brf == null)
                 {
@@ -1193,7 +1193,7 @@ namespace Block_Functions
                         var obj = trans.GetObject(item,OpenMode.ForRead);
                         if(obj is AttributeDefinition) {
                             AttributeDefinition attdef = obj as AttributeDefinition;
-                            if(!attdef.Constant) {
+                            if(!attdef.Constant && !brf.AttributeCollection.Cast<ObjectId>().Any(id => !id.IsErased && ((AttributeReference)trans.GetObject(id, OpenMode.ForRead)).Tag == attdef.Tag)) {
                                 using(var attref=new AttributeReference()) {
                                     attref.SetAttributeFromBlock(attdef,brf.BlockTransform);
                                     attref.Position = attdef.Position.TransformBy(brf.BlockTransform);
