@@ -128,9 +128,8 @@ namespace Block_Functions
                         }
                     }
                 }                
-                catch(Exception e)
+                catch(Exception)
                 {
-                    string m = e.Message;
                     
                 }                
                 finally
@@ -414,9 +413,8 @@ namespace Block_Functions
 
                     tr.AddNewlyCreatedDBObject(new_att_def, true);
                 }
-                catch(ArgumentNullException e)
+                catch(ArgumentNullException)
                 {
-                    string m = e.Message;
                 }
                 finally
                 {

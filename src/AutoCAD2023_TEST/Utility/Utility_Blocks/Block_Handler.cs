@@ -94,14 +94,9 @@ namespace Block_Functions
         {
             Database db = HostApplicationServices.WorkingDatabase;
             Transaction trans = db.TransactionManager.StartTransaction();
-            Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
-            ObjectId BlockTableId = db.BlockTableId;
             List<ObjectId> resultIds = new List<ObjectId>();
             try
             {
-                BlockTable blockTable = trans.GetObject(BlockTableId, OpenMode.ForRead) as BlockTable;
-
-
                 var blockIds = GetBlocksInModelSpace() ?? new ObjectId[0];
                 foreach (var id in blockIds)
                 {
@@ -138,14 +133,9 @@ namespace Block_Functions
         {
             Database db = HostApplicationServices.WorkingDatabase;
             Transaction trans = db.TransactionManager.StartTransaction();
-            Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
-            ObjectId BlockTableId = db.BlockTableId;
             List<ObjectId> resultIds = new List<ObjectId>();
             try
             {
-                BlockTable blockTable = trans.GetObject(BlockTableId, OpenMode.ForRead) as BlockTable;
-
-
                 var blockIds = GetBlocksInModelSpace() ?? new ObjectId[0];
                 foreach (var id in blockIds)
                 {
@@ -154,7 +144,6 @@ namespace Block_Functions
                     if (patterns.Find(p => p.IsMatch(blockName)) != null)
                     {
                         resultIds.Add(id);
-                        string layer = Layer_Handler.GetLayer(db,id);
                     }
             
                 }
@@ -268,7 +257,6 @@ namespace Block_Functions
             Database db = HostApplicationServices.WorkingDatabase;
             Transaction trans = db.TransactionManager.StartTransaction();
             Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
-            ObjectId BlockTableId = db.BlockTableId;
             List<ObjectId> resultIds = new List<ObjectId>();
             Dictionary<string, int> attValueCount = new Dictionary<string, int>();
             try
@@ -329,7 +317,6 @@ namespace Block_Functions
             Database db = HostApplicationServices.WorkingDatabase;
             Transaction trans = db.TransactionManager.StartTransaction();
             Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
-            ObjectId BlockTableId = db.BlockTableId;
             List<ObjectId> resultIds = new List<ObjectId>();
             Dictionary<string, int> attValueCount = new Dictionary<string, int>();
             try
@@ -390,7 +377,6 @@ namespace Block_Functions
         /// <returns></returns>
         public static List<ObjectId> FilterBlocks(List<ObjectId> source,Func<ObjectId,bool> test)
         {
-            Database db = HostApplicationServices.WorkingDatabase;
             var resultingList = new List<ObjectId>();
 
             if (source == null || source.Count == 0) return resultingList;
@@ -630,7 +616,6 @@ namespace Block_Functions
         {
 
             Database db = blkRefId.Database;
-            string attValue = string.Empty;
 
             using (var trans = db.TransactionManager.StartTransaction())
             {
@@ -685,9 +670,8 @@ namespace Block_Functions
                                     {
                                         toProp.Value = fromProp.Value;
                                     }
-                                    catch (System.Exception ex)
+                                    catch (System.Exception)
                                     {
-                                        var sw = ex.Message;
                                     }
 
 
@@ -865,7 +849,6 @@ namespace Block_Functions
 
 
                     tempDb.ReadDwgFile(file.FullName, FileOpenMode.OpenForReadAndAllShare, true, null);
-                    string dwgFileName = Path.GetFileNameWithoutExtension(file.FullName);
 
                     using (Transaction trans = tempDb.TransactionManager.StartTransaction()) {
                         BlockTable blkTable = trans.GetObject(tempDb.BlockTableId, OpenMode.ForRead) as BlockTable;
@@ -1238,7 +1221,6 @@ namespace Block_Functions
         private static void OverWriteAttDict(ObjectId id, Dictionary<string, string> attDict)
         {
             Database db = id.Database;
-            Dictionary<string, string> output = new Dictionary<string, string>();
             if (id.ObjectClass.DxfName != "INSERT") return;
             using (Transaction trans = db.TransactionManager.StartTransaction())
             {
@@ -1556,7 +1538,6 @@ namespace Block_Functions
         public static void AddAttributeFromBlockRef(ObjectId id,string tagName,string layername = "0")
         {
             Database db = id.Database;
-            Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
             using (var trans = db.TransactionManager.StartTransaction())
             {
                 try
@@ -1642,7 +1623,6 @@ namespace Block_Functions
         public static void delAttributeFromBlockRef(ObjectId id, string tagName)
         {
             Database db = id.Database;
-            Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
             using (var trans = db.TransactionManager.StartTransaction())
             {
                 try
@@ -1679,7 +1659,6 @@ namespace Block_Functions
         public static void delAttributeFromBlockRec(ObjectId id, string tagName)
         {
             Database db = id.Database;
-            Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
             using (var trans = db.TransactionManager.StartTransaction())
             {
                 try
@@ -1818,7 +1797,6 @@ namespace Block_Functions
                 }
                 catch (System.Exception ex)
                 {
-                    var s = ex.Message;
                     User_Handler.WriteLine(ex.Message);
                 }
 
@@ -1971,8 +1949,6 @@ namespace Block_Functions
                             blkId = destDb.Insert(Path.GetFileNameWithoutExtension(file.FullName), tempDb, true);
 
                         }
-                        bool erase = false;
-
                         blkRefId = InsertBlockReference(blkId, transMat);
 
 
