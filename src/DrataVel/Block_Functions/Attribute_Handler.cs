@@ -362,10 +362,10 @@ namespace Block_Functions
                 //for each ent in the block...
                 foreach (ObjectId entId in blkDef)
                 {
-                    var ent = (Entity)tr.GetObject(entId, OpenMode.ForRead);
+                    var ent = tr.GetObject(entId, OpenMode.ForRead);
                     if (ent != null && ent is AttributeDefinition)
                     {
-                        var attrib = (ent as AttributeDefinition);
+                        var attrib = ent as AttributeDefinition;
                         if (attrib.Tag == attName)
                         {
                             ret = true;
@@ -451,13 +451,12 @@ namespace Block_Functions
                         if (att_def == null)
                             continue;
                         
-                        var Ent = att_def;
-                        if (Ent.Tag.ToUpper().Trim() == tagName.ToUpper().Trim())
+                        if (att_def.Tag.ToUpper().Trim() == tagName.ToUpper().Trim())
                         {
                             blkDef.UpgradeOpen();
-                            Ent.UpgradeOpen();
-                            Ent.Erase();
-                            Ent.DowngradeOpen();
+                            att_def.UpgradeOpen();
+                            att_def.Erase();
+                            att_def.DowngradeOpen();
                             blkDef.DowngradeOpen();
                         }
                     }

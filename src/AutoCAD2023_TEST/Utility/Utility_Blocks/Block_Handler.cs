@@ -1476,11 +1476,9 @@ namespace Block_Functions
                 {
                     foreach (ObjectId defId in blockDef)
                     {
-                        var def = trans.GetObject(defId, OpenMode.ForRead) as AttributeDefinition;
+                        var attdef = trans.GetObject(defId, OpenMode.ForRead) as AttributeDefinition;
 
-                        if (def == null) continue;
-
-                        var attdef = def as AttributeDefinition;
+                        if (attdef == null) continue;
 
 
                         //our concern is noconstant attribute definition
@@ -1586,9 +1584,7 @@ namespace Block_Functions
 
                         if (attDef == null) continue;
 
-                        var oldTag = attDef as AttributeDefinition;
-
-                        if (oldTag.Tag.ToUpper().Trim() == tagName.ToUpper().Trim())
+                        if (attDef.Tag.ToUpper().Trim() == tagName.ToUpper().Trim())
                             throw new ArgumentNullException("tag is existed in block rec");
                     }
 
@@ -1673,15 +1669,13 @@ namespace Block_Functions
 
                         if (attDef == null) continue;
 
-                        var oldTag = attDef as AttributeDefinition;
-
-                        if (oldTag.Tag.ToUpper().Trim() == tagName.ToUpper().Trim())
+                        if (attDef.Tag.ToUpper().Trim() == tagName.ToUpper().Trim())
                         {
 
                             blkRec.UpgradeOpen();
-                            oldTag.UpgradeOpen();
-                            oldTag.Erase();
-                            oldTag.DowngradeOpen();
+                            attDef.UpgradeOpen();
+                            attDef.Erase();
+                            attDef.DowngradeOpen();
                             blkRec.DowngradeOpen();
 
                         }
