@@ -226,10 +226,10 @@ namespace Block_Functions
                 var blkRef = tr.GetObject(blkRefId, OpenMode.ForRead) as BlockReference;
                 if (blkRef != null)
                 {
-                    var bt = tr.GetObject(blkRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
+                    var blkDef = tr.GetObject(blkRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
                     
                     //Check each entity in the block
-                    foreach (ObjectId entId in bt)
+                    foreach (ObjectId entId in blkDef)
                     {
                         DBObject ent = tr.GetObject(entId, OpenMode.ForWrite);
                         if (ent is AttributeDefinition)
@@ -240,7 +240,7 @@ namespace Block_Functions
                                 att_def.Height = height;
                                 ret.Add(string.Format("updating attribute '{0}' for block '{1}' to height '{2}'",
                                                        att_def.Tag, 
-                                                       bt.Name,
+                                                       blkDef.Name,
                                                        height));
                             }
                         }
@@ -263,10 +263,10 @@ namespace Block_Functions
                 var blkRef = tr.GetObject(blkRefId, OpenMode.ForRead) as BlockReference;
                 if (blkRef != null)
                 {
-                    var bt = tr.GetObject(blkRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
+                    var blkDef = tr.GetObject(blkRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
                     
                     //Check each entity in the block
-                    foreach (ObjectId entId in bt)
+                    foreach (ObjectId entId in blkDef)
                     {
                         DBObject ent = tr.GetObject(entId, OpenMode.ForWrite);
                         if (ent is AttributeDefinition)
@@ -277,7 +277,7 @@ namespace Block_Functions
                                 att_def.ColorIndex = colorIndex % (256 + 1);
                                 ret.Add(string.Format("updating attribute '{0}' for block '{1}' to color '{2}' (0 - 256)",
                                                        att_def.Tag, 
-                                                       bt.Name,
+                                                       blkDef.Name,
                                                        att_def.ColorIndex));
                             }
                         }
@@ -300,10 +300,10 @@ namespace Block_Functions
                 var blkRef = tr.GetObject(blkRefId, OpenMode.ForRead) as BlockReference;
                 if (blkRef != null)
                 {
-                    var bt = tr.GetObject(blkRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
+                    var blkDef = tr.GetObject(blkRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
                     
                     //Check each entity in the block
-                    foreach (ObjectId entId in bt)
+                    foreach (ObjectId entId in blkDef)
                     {
                         DBObject ent = tr.GetObject(entId, OpenMode.ForWrite);
                         if (ent is AttributeDefinition)
@@ -316,7 +316,7 @@ namespace Block_Functions
                                 
                                 ret.Add(string.Format("updating attribute '{0}' for block '{1}' to layer '{2}'",
                                                        att_def.Tag, 
-                                                       bt.Name,
+                                                       blkDef.Name,
                                                        layerName));
                             }
                         }

@@ -179,7 +179,7 @@ namespace Block_Functions
             Transaction trans = db.TransactionManager.StartTransaction();
             Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
             ObjectId BlockTableId = db.BlockTableId;
-            Dictionary<long, int> handleExsistencKeyPair = new Dictionary<long, int>();
+            Dictionary<long, int> handleExistence = new Dictionary<long, int>();
 
 
             handlesData = Regex.Replace(handlesData, @"[^a-zA-Z0-9,]", "");
@@ -190,7 +190,7 @@ namespace Block_Functions
                 try
                 {
                     long handleValue = Convert.ToInt64(item.Trim(), 16);
-                    handleExsistencKeyPair[handleValue] = 0;
+                    handleExistence[handleValue] = 0;
 
                 }
                 catch
@@ -215,17 +215,17 @@ namespace Block_Functions
 
                     //handle integer value
                     //is in the dictionary
-                    if (handleExsistencKeyPair.ContainsKey(objForHandle.Handle.Value))
+                    if (handleExistence.ContainsKey(objForHandle.Handle.Value))
                     {
                         resultIds.Add(id);
-                        //mark it as exsistence
-                        handleExsistencKeyPair[objForHandle.Handle.Value] = 1;
+                        //mark it as found
+                        handleExistence[objForHandle.Handle.Value] = 1;
                     }
                 }
 
-                foreach (var item in handleExsistencKeyPair.Keys)
+                foreach (var item in handleExistence.Keys)
                 {
-                    var info = handleExsistencKeyPair[item] > 0 ? "Found" : "Not Found";
+                    var info = handleExistence[item] > 0 ? "Found" : "Not Found";
                     ed.WriteMessage($"\n{item.ToString("X"),-10} : {info}");
                 }
 
@@ -283,10 +283,10 @@ namespace Block_Functions
 
                 //order your attributeCountDict
                 ed.WriteMessage(resultIds.Count + " Entity Selected.");
-                var creatingAttSequence = attValueCount.Keys.ToList();
-                creatingAttSequence.Sort();
+                var sortedAttValues = attValueCount.Keys.ToList();
+                sortedAttValues.Sort();
 
-                foreach (var item in creatingAttSequence)
+                foreach (var item in sortedAttValues)
                 {
                     ed.WriteMessage($"{item,20};{attValueCount[item],-20}");
                 }
@@ -343,10 +343,10 @@ namespace Block_Functions
 
                 //order your attributeCountDict
                 ed.WriteMessage(resultIds.Count + " Entity Selected.");
-                var creatingAttSequence = attValueCount.Keys.ToList();
-                creatingAttSequence.Sort();
+                var sortedAttValues = attValueCount.Keys.ToList();
+                sortedAttValues.Sort();
 
-                foreach (var item in creatingAttSequence)
+                foreach (var item in sortedAttValues)
                 {
                     ed.WriteMessage($"{item,20};{attValueCount[item],-20}");
                 }
@@ -1458,17 +1458,17 @@ namespace Block_Functions
                 {
                     if (refId.IsErased) continue;
 
-                    var refe = trans.GetObject(refId, OpenMode.ForRead) as AttributeReference;
+                    var existRef = trans.GetObject(refId, OpenMode.ForRead) as AttributeReference;
 
-                    if (refe == null) continue;
+                    if (existRef == null) continue;
 
-                    existAttributes.Add(refe.Tag);
+                    existAttributes.Add(existRef.Tag);
 
                 }
 
 
                 //tags of attribute definitions of the block
-                List<string> missingAttributes = new List<string>();
+                List<string> definedAttributes = new List<string>();
 
                 var blockDef = trans.GetObject(brf.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
 
@@ -1485,12 +1485,12 @@ namespace Block_Functions
                         if (attdef.Constant) continue;
                         if (existAttributes.Contains(attdef.Tag))
                         {
-                            missingAttributes.Add(attdef.Tag);
+                            definedAttributes.Add(attdef.Tag);
 
                         }
                         else
                         {
-                            missingAttributes.Add(attdef.Tag);
+                            definedAttributes.Add(attdef.Tag);
                             using (var attref = new AttributeReference())
                             {
                                 attref.SetAttributeFromBlock(attdef, brf.BlockTransform);
@@ -1513,7 +1513,7 @@ namespace Block_Functions
                     if (attId.IsErased) continue;
                     var att = (AttributeReference)trans.GetObject(attId, OpenMode.ForRead);
 
-                    if (!missingAttributes.Contains(att.Tag))
+                    if (!definedAttributes.Contains(att.Tag))
                     {
                         att.UpgradeOpen();
                         att.Erase();
