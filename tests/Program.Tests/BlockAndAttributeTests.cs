@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    public class CoreJobTests : DrawingTest
+    public class BlockAndAttributeTests : DrawingTest
     {
         [Fact]
         public void FindBlockByName_FindsModelSpaceReferencesOfMatchingBlocks()

@@ -11,7 +11,7 @@ using Xunit;
 namespace Program.Tests
 {
     // Drawings/Skid.dwg (DXF text): model space holds the tags TAG1 (S-0), TAG2, a polyline and references of its blocks VALVE and FLANGE
-    public class FileJobTests : DrawingTest
+    public class FileAndCloneTests : DrawingTest
     {
         private static readonly string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly string SkidFile = Path.Combine(BaseDirectory, "Drawings", "Skid.dwg");

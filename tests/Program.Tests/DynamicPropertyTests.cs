@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    public class DynamicJobTests : DrawingTest
+    public class DynamicPropertyTests : DrawingTest
     {
         // the block editor's part: a dynamic block with the given properties
         private ObjectId CreateDynamicBlock(string name, DynamicBlockReferencePropertyUnitsType widthUnits)
